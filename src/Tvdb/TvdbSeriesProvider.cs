@@ -312,7 +312,7 @@ namespace Tvdb
             metadataResult.ResetPeople();
             if (data.characters != null)
             {
-                foreach (var person in GetPersonInfos(data.characters))
+                foreach (var person in GetPersonInfos(data.characters, null, false))
                 {
                     metadataResult.AddPerson(person);
                 }

@@ -22,7 +22,7 @@ using System.Threading.Tasks;
 
 namespace Tvdb
 {
-    public class TvdbPersonProvider : TvdbBaseProvider<Person, PersonLookupInfo>, IHasSupportedExternalIdentifiers
+    public class TvdbPersonProvider : TvdbBaseProvider<Person, PersonLookupInfo>, IRemoteMetadataProviderWithOptions<Person, PersonLookupInfo>, IHasSupportedExternalIdentifiers
     {
         private readonly IFileSystem _fileSystem;
         private readonly IServerConfigurationManager _configurationManager;

@@ -22,7 +22,7 @@ using MediaBrowser.Controller.Library;
 
 namespace Tvdb
 {
-    public class TvdbSeasonProvider :  TvdbBaseProvider<Season, SeasonInfo>
+    public class TvdbSeasonProvider :  TvdbBaseProvider<Season, SeasonInfo>, IRemoteMetadataProviderWithOptions<Season, SeasonInfo>
     {
         private readonly IFileSystem _fileSystem;
         private readonly IServerConfigurationManager _config;

@@ -8,7 +8,7 @@ namespace Tvdb
     {
         public int id { get; set; }
         public int seriesId { get; set; }
-        public TvdbType type { get; set; }
+        public TvdbSeasonType type { get; set; }
         public string name { get; set; }
         public int number { get; set; }
         public List<string> nameTranslations { get; set; }
