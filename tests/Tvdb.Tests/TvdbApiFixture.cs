@@ -41,8 +41,11 @@ public abstract class PluginTest
     protected PluginTest(TvdbApiFixture api)
     {
         Api = api;
-        Host = new Host(api.NewCacheFolder());
+        CacheFolder = api.NewCacheFolder();
+        Host = new Host(CacheFolder);
     }
+
+    protected string CacheFolder { get; }
 
     protected TvdbApiFixture Api { get; }
 
