@@ -139,7 +139,7 @@ public static class Jobs
     }
 
     // The lookup that Emby would make for an item: name, year, language, country, ids, numbers and dates.
-    public static T Lookup<T>(Dictionary<string, string> lookup) where T : ItemLookupInfo, new()
+    private static T Lookup<T>(Dictionary<string, string> lookup) where T : ItemLookupInfo, new()
     {
         var info = new T
         {

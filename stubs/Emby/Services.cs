@@ -92,7 +92,7 @@ namespace EmbyHost
     {
         public FileSystemMetadata GetFileSystemInfo(string path)
         {
-            return new FileSystemMetadata { FullName = path, Exists = File.Exists(path) || Directory.Exists(path) };
+            return new FileSystemMetadata { FullName = path, Exists = File.Exists(path) };
         }
 
         public DateTimeOffset GetLastWriteTimeUtc(FileSystemMetadata info)
