@@ -63,41 +63,33 @@ public static class Jobs
                     ((IHasWebsite)e).Website
                 }));
             case "series-search":
-                return await Provider<Series, SeriesInfo>(host).GetSearchResults(Lookup<SeriesInfo>(lookup), none);
+                return await Provider<Series, SeriesInfo>(host).GetSearchResults(Lookup<Series, SeriesInfo>(lookup), none);
             case "series":
                 return await Metadata<Series, SeriesInfo>(host, lookup);
             case "episodes":
-                return await host.Part<ISeriesMetadataProvider>().GetAllEpisodes(Lookup<SeriesInfo>(lookup), none);
+                return await host.Part<ISeriesMetadataProvider>().GetAllEpisodes(Lookup<Series, SeriesInfo>(lookup), none);
             case "season":
                 return await Metadata<Season, SeasonInfo>(host, lookup);
             case "episode":
                 return await Metadata<Episode, EpisodeInfo>(host, lookup);
             case "episode-search":
-                return await Provider<Episode, EpisodeInfo>(host).GetSearchResults(Lookup<EpisodeInfo>(lookup), none);
+                return await Provider<Episode, EpisodeInfo>(host).GetSearchResults(Lookup<Episode, EpisodeInfo>(lookup), none);
             case "movie-search":
-                return await Provider<Movie, MovieInfo>(host).GetSearchResults(Lookup<MovieInfo>(lookup), none);
+                return await Provider<Movie, MovieInfo>(host).GetSearchResults(Lookup<Movie, MovieInfo>(lookup), none);
             case "movie":
                 return await Metadata<Movie, MovieInfo>(host, lookup);
             case "person":
                 return await Metadata<Person, PersonLookupInfo>(host, lookup);
             case "series-images":
-                return await Images(host, new Series { ProviderIds = Ids(lookup) });
+                return await Images(host, Item<Series>(lookup));
             case "season-images":
-                return await Images(host, new Season { Series = Series(lookup), IndexNumber = Int(lookup, "season"), ProviderIds = Ids(lookup) });
+                return await Images(host, Item<Season>(lookup));
             case "episode-images":
-                return await Images(host, new Episode
-                {
-                    Series = Series(lookup),
-                    Name = lookup.GetValueOrDefault("name"),
-                    ParentIndexNumber = Int(lookup, "season"),
-                    IndexNumber = Int(lookup, "episode"),
-                    PremiereDate = Date(lookup, "aired"),
-                    ProviderIds = Ids(lookup)
-                });
+                return await Images(host, Item<Episode>(lookup));
             case "movie-images":
-                return await Images(host, new Movie { ProviderIds = Ids(lookup) });
+                return await Images(host, Item<Movie>(lookup));
             case "person-images":
-                return await Images(host, new Person { ProviderIds = Ids(lookup) });
+                return await Images(host, Item<Person>(lookup));
             case "download":
                 using (var response = await host.Part<IRemoteImageProvider>().GetImageResponse(lookup["url"], none))
                 {
@@ -117,11 +109,11 @@ public static class Jobs
     }
 
     private static Task<MetadataResult<TItem>> Metadata<TItem, TLookup>(Host host, Dictionary<string, string> lookup)
-        where TItem : BaseItem where TLookup : ItemLookupInfo, new()
+        where TItem : BaseItem, IHasLookupInfo<TLookup>, new() where TLookup : ItemLookupInfo
     {
         return Provider<TItem, TLookup>(host).GetMetadata(new RemoteMetadataFetchOptions<TLookup>
         {
-            SearchInfo = Lookup<TLookup>(lookup),
+            SearchInfo = Lookup<TItem, TLookup>(lookup),
             DirectoryService = new DirectoryService(host.FileSystem)
         }, CancellationToken.None);
     }
@@ -138,39 +130,43 @@ public static class Jobs
         return images;
     }
 
-    // The lookup that Emby would make for an item: name, year, language, country, ids, numbers and dates.
-    private static T Lookup<T>(Dictionary<string, string> lookup) where T : ItemLookupInfo, new()
+    // The lookup that Emby makes from an item, in the library's language and country.
+    private static TLookup Lookup<TItem, TLookup>(Dictionary<string, string> lookup)
+        where TItem : BaseItem, IHasLookupInfo<TLookup>, new() where TLookup : ItemLookupInfo
     {
-        var info = new T
+        var info = Item<TItem>(lookup).GetLookupInfo(new LibraryOptions());
+        info.MetadataLanguage = lookup.GetValueOrDefault("language");
+        info.MetadataCountryCode = lookup.GetValueOrDefault("country");
+        if (info is SeriesInfo series)
         {
-            Name = lookup.GetValueOrDefault("name"),
-            Year = Int(lookup, "year"),
-            MetadataLanguage = lookup.GetValueOrDefault("language"),
-            MetadataCountryCode = lookup.GetValueOrDefault("country"),
-            ProviderIds = Ids(lookup)
-        };
-
-        switch (info)
-        {
-            case SeriesInfo series:
-                series.DisplayOrder = Series(lookup).DisplayOrder;
-                series.EpisodeAirDate = Date(lookup, "aired");
-                break;
-            case SeasonInfo season:
-                season.IndexNumber = Int(lookup, "season");
-                season.SeriesProviderIds = Series(lookup).ProviderIds;
-                season.SeriesDisplayOrder = Series(lookup).DisplayOrder;
-                break;
-            case EpisodeInfo episode:
-                episode.ParentIndexNumber = Int(lookup, "season");
-                episode.IndexNumber = Int(lookup, "episode");
-                episode.PremiereDate = Date(lookup, "aired");
-                episode.SeriesProviderIds = Series(lookup).ProviderIds;
-                episode.SeriesDisplayOrder = Series(lookup).DisplayOrder;
-                break;
+            series.EpisodeAirDate = Date(lookup, "aired");
         }
 
         return info;
+    }
+
+    // An item of the library as Emby holds it: name, year, ids, numbers and air date, and its series where it has one.
+    private static T Item<T>(Dictionary<string, string> lookup) where T : BaseItem, new()
+    {
+        var item = new T { Name = lookup.GetValueOrDefault("name"), ProductionYear = Int(lookup, "year"), ProviderIds = Ids(lookup) };
+        switch (item)
+        {
+            case Series series:
+                series.DisplayOrder = Series(lookup).DisplayOrder;
+                break;
+            case Season season:
+                season.Series = Series(lookup);
+                season.IndexNumber = Int(lookup, "season");
+                break;
+            case Episode episode:
+                episode.Series = Series(lookup);
+                episode.ParentIndexNumber = Int(lookup, "season");
+                episode.IndexNumber = Int(lookup, "episode");
+                episode.PremiereDate = Date(lookup, "aired");
+                break;
+        }
+
+        return item;
     }
 
     // The series that a season or an episode belongs to: its TheTVDB id and display order.
