@@ -1,5 +1,6 @@
 using System.Net;
 using Example;
+using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Entities.Movies;
 using MediaBrowser.Controller.Entities.TV;
 using MediaBrowser.Controller.Providers;
@@ -141,10 +142,13 @@ public class RuleTests : PluginTest
     {
         var series = await Run<MetadataResult<Series>>("series", "tvdb=79999");
         var movie = await Run<MetadataResult<Movie>>("movie", "tvdb=89999");
+        var person = await Run<MetadataResult<Person>>("person", "tvdb=99999");
 
         Assert.False(series.HasMetadata);
         Assert.Null(series.Item);
         Assert.False(movie.HasMetadata);
+        Assert.False(person.HasMetadata);
+        Assert.Null(person.Item);
     }
 
     [Fact]

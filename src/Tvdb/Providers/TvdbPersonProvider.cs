@@ -100,6 +100,11 @@ namespace Tvdb
                     throw;
                 }
 
+                if (personInfo == null)
+                {
+                    return result;
+                }
+
                 var person = new Person();
 
 
