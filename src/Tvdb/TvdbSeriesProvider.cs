@@ -295,8 +295,15 @@ namespace Tvdb
                 series.Name = data.name;
             }
 
-            series.SetGenres(data.genres.Select(i => i.name));
-            series.SetStudios(data.companies.Select(i => i.name));
+            if (data.genres != null)
+            {
+                series.SetGenres(data.genres.Select(i => i.name));
+            }
+
+            if (data.companies != null)
+            {
+                series.SetStudios(data.companies.Select(i => i.name));
+            }
 
             if (data.contentRatings != null)
             {

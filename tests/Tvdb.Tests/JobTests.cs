@@ -70,6 +70,11 @@ public class JobTests : PluginTest
         // Ordered by sort; the writer and the guest star of one episode are left out.
         Assert.Equal(new[] { "Elena Voss", "Jonas Hale", "Ruth Adler" }, result.People.Select(p => p.Name));
         Assert.Equal(new[] { PersonType.Actor, PersonType.Actor, PersonType.Director }, result.People.Select(p => p.Type));
+
+        // A series that TheTVDB gives no genre or company list.
+        var unlisted = await Run<MetadataResult<Series>>("series", "tvdb=70002");
+        Assert.True(unlisted.HasMetadata);
+        Assert.Empty(unlisted.Item.Genres);
     }
 
     [Fact]
