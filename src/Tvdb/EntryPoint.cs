@@ -1,12 +1,14 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using MediaBrowser.Common.Net;
 using MediaBrowser.Controller.Plugins;
 using MediaBrowser.Controller.Providers;
 using MediaBrowser.Model.Logging;
+using MediaBrowser.Model.Net;
 using MediaBrowser.Model.Serialization;
 
 namespace Tvdb
@@ -57,7 +59,17 @@ namespace Tvdb
 
             options.RequestHeaders["Authorization"] = "Bearer " + await _token.ConfigureAwait(false);
 
-            return await _httpClient.SendAsync(options, method).ConfigureAwait(false);
+            try
+            {
+                return await _httpClient.SendAsync(options, method).ConfigureAwait(false);
+            }
+            catch (HttpException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized)
+            {
+                // The token has expired: log in for a new one and send the call once more.
+                _token = Login();
+                options.RequestHeaders["Authorization"] = "Bearer " + await _token.ConfigureAwait(false);
+                return await _httpClient.SendAsync(options, method).ConfigureAwait(false);
+            }
         }
 
         private async Task<string> Login()

@@ -166,4 +166,25 @@ public class RuleTests : PluginTest
             Environment.SetEnvironmentVariable("TVDB_API_KEY", "test-key");
         }
     }
+
+    [Fact]
+    public async Task RefusedTokenIsRenewedByLoggingInAgain()
+    {
+        await Run<MetadataResult<Series>>("series", "tvdb=70001");
+
+        // TheTVDB started anew refuses the token issued before, as it refuses one that has expired.
+        var restarted = TvdbApiServer.Create("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "tvdb-data.json"));
+        await restarted.StartAsync();
+        var url = Environment.GetEnvironmentVariable("TVDB_API_URL");
+        Environment.SetEnvironmentVariable("TVDB_API_URL", restarted.Urls.First());
+        try
+        {
+            Assert.True((await Run<MetadataResult<Series>>("series", "tvdb=70002")).HasMetadata);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TVDB_API_URL", url);
+            await restarted.DisposeAsync();
+        }
+    }
 }
