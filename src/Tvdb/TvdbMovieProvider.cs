@@ -97,7 +97,9 @@ namespace Tvdb
 
             if (IsValidMovie(providerIds))
             {
+                var queriedById = result.QueriedById;
                 result = await FetchMovieData(providerIds[MetadataProviders.Tvdb.ToString()], EntryPoint.Instance.ConvertToTvdbLanguages(searchInfo), searchInfo.MetadataCountryCode, options.DirectoryService, cancellationToken).ConfigureAwait(false);
+                result.QueriedById = queriedById;
                 result.HasMetadata = result.Item != null;
             }
 

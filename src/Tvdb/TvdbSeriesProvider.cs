@@ -101,6 +101,7 @@ namespace Tvdb
             // Only fetch data from Tvdb once an Id is known
             if (IsValidSeries(seriesProviderIds))
             {
+                var queriedById = result.QueriedById;
                 result = await FetchSeriesData(
                     seriesProviderIds[MetadataProviders.Tvdb.ToString()],
                     EntryPoint.Instance.ConvertToTvdbLanguages(searchInfo),
@@ -108,6 +109,7 @@ namespace Tvdb
                     options.DirectoryService,
                     cancellationToken).ConfigureAwait(false);
 
+                result.QueriedById = queriedById;
                 result.HasMetadata = result.Item != null;
             }
             return result;
