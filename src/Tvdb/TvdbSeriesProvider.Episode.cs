@@ -75,7 +75,7 @@ namespace Tvdb
                 TvdbEpisode translatedEpisode = TvdbEpisodeProvider.FindEpisode(translatedEpisodeData, episodeId);
                 if (translatedEpisode == null)
                 {
-                    break;
+                    continue;
                 }
 
                 if (string.IsNullOrEmpty(remoteSeriesResult.Name) && !string.IsNullOrEmpty(translatedEpisode.name))
