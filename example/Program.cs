@@ -20,10 +20,10 @@ if (args.Length == 0)
     return 2;
 }
 
-var lookup = Jobs.ParseLookup(args.Skip(1));
-var host = new Host(lookup.GetValueOrDefault("cache") ?? Path.Combine(Path.GetTempPath(), "tvdb-example-cache"));
 try
 {
+    var lookup = Jobs.ParseLookup(args.Skip(1));
+    var host = new Host(lookup.GetValueOrDefault("cache") ?? Path.Combine(Path.GetTempPath(), "tvdb-example-cache"));
     var result = await Jobs.Run(host, args[0], lookup);
     Console.WriteLine(JsonConvert.SerializeObject(result, Formatting.Indented, new StringEnumConverter()));
     return 0;
@@ -49,7 +49,11 @@ public static class Jobs
             case "plugin":
                 var plugin = host.Part<BasePlugin>();
                 var thumb = new MemoryStream();
-                ((IHasThumbImage)plugin).GetThumbImage().CopyTo(thumb);
+                using (var stream = ((IHasThumbImage)plugin).GetThumbImage())
+                {
+                    stream.CopyTo(thumb);
+                }
+
                 return new { plugin.Name, plugin.Description, plugin.Id, ((IHasThumbImage)plugin).ThumbImageFormat, ThumbBytes = thumb.Length };
             case "links":
                 var id = lookup["tvdb"];
