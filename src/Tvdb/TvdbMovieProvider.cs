@@ -180,11 +180,11 @@ namespace Tvdb
 
             if (data.contentRatings != null)
             {
-                var usRating = TvdbEpisodeProvider.Current.GetContentRating(data.contentRatings, country);
+                var contentRating = TvdbEpisodeProvider.Current.GetContentRating(data.contentRatings, country);
 
-                if (usRating != null)
+                if (contentRating != null)
                 {
-                    movie.OfficialRating = usRating.name;
+                    movie.OfficialRating = contentRating.name;
                 }
             }
 

@@ -61,7 +61,7 @@ namespace Tvdb
 
         protected RemoteSearchResult ToRemoteSearchResult(TvdbEpisode episode, List<EpisodesData> translatedEpisodesDatas)
         {
-            RemoteSearchResult remoteSeriesResult = new RemoteSearchResult
+            RemoteSearchResult remoteEpisodeResult = new RemoteSearchResult
             {
                 SearchProviderName = Name,
                 IndexNumber = episode.number,
@@ -78,33 +78,33 @@ namespace Tvdb
                     continue;
                 }
 
-                if (string.IsNullOrEmpty(remoteSeriesResult.Name) && !string.IsNullOrEmpty(translatedEpisode.name))
+                if (string.IsNullOrEmpty(remoteEpisodeResult.Name) && !string.IsNullOrEmpty(translatedEpisode.name))
                 {
-                    remoteSeriesResult.Name = translatedEpisode.name;
+                    remoteEpisodeResult.Name = translatedEpisode.name;
                 }
 
-                if (string.IsNullOrEmpty(remoteSeriesResult.Overview) && !string.IsNullOrEmpty(translatedEpisode.overview))
+                if (string.IsNullOrEmpty(remoteEpisodeResult.Overview) && !string.IsNullOrEmpty(translatedEpisode.overview))
                 {
-                    remoteSeriesResult.Overview = translatedEpisode.overview;
+                    remoteEpisodeResult.Overview = translatedEpisode.overview;
                 }
             }
 
             // fall back to non-translated name
-            if (string.IsNullOrEmpty(remoteSeriesResult.Name))
+            if (string.IsNullOrEmpty(remoteEpisodeResult.Name))
             {
-                remoteSeriesResult.Name = episode.name;
+                remoteEpisodeResult.Name = episode.name;
             }
 
             // and overview if we did not get a translated one
-            if (string.IsNullOrEmpty(remoteSeriesResult.Overview))
+            if (string.IsNullOrEmpty(remoteEpisodeResult.Overview))
             {
-                remoteSeriesResult.Overview = episode.overview;
+                remoteEpisodeResult.Overview = episode.overview;
             }
 
             if (TryParseAirDate(episode.aired, out DateTimeOffset firstAired))
             {
-                remoteSeriesResult.PremiereDate = firstAired;
-                remoteSeriesResult.ProductionYear = firstAired.Year;
+                remoteEpisodeResult.PremiereDate = firstAired;
+                remoteEpisodeResult.ProductionYear = firstAired.Year;
             }
 
             if (episode.remoteIds != null)
@@ -112,11 +112,11 @@ namespace Tvdb
                 foreach (var id in episode.remoteIds)
                 {
                     var pair = id.GetProviderId();
-                    remoteSeriesResult.ProviderIds[pair.Key] = pair.Value;
+                    remoteEpisodeResult.ProviderIds[pair.Key] = pair.Value;
                 }
             }
 
-            return remoteSeriesResult;
+            return remoteEpisodeResult;
         }
     }
 }

@@ -154,30 +154,30 @@ namespace Tvdb
             var dataFilePath = GetDataFilePath(_configurationManager.ApplicationPaths, id);
             var cacheKey = dataFilePath;
 
-            if (!directoryService.TryGetFromCache(cacheKey, out PersonData seriesInfo))
+            if (!directoryService.TryGetFromCache(cacheKey, out PersonData personInfo))
             {
                 var fileSystemInfo = _fileSystem.GetFileSystemInfo(dataFilePath);
 
                 if (fileSystemInfo.Exists && (DateTimeOffset.UtcNow - _fileSystem.GetLastWriteTimeUtc(fileSystemInfo) <= EntryPoint.MetadataRefreshCacheTime))
                 {
-                    seriesInfo = await JsonSerializer.DeserializeFromFileAsync<PersonData>(dataFilePath).ConfigureAwait(false);
+                    personInfo = await JsonSerializer.DeserializeFromFileAsync<PersonData>(dataFilePath).ConfigureAwait(false);
                 }
 
-                if (seriesInfo == null)
+                if (personInfo == null)
                 {
-                    seriesInfo = await FetchMainResult(id, cancellationToken).ConfigureAwait(false);
+                    personInfo = await FetchMainResult(id, cancellationToken).ConfigureAwait(false);
 
-                    if (seriesInfo != null)
+                    if (personInfo != null)
                     {
                         _fileSystem.CreateDirectory(_fileSystem.GetDirectoryName(dataFilePath));
-                        JsonSerializer.SerializeToFile(seriesInfo, dataFilePath);
+                        JsonSerializer.SerializeToFile(personInfo, dataFilePath);
                     }
                 }
 
-                directoryService.AddOrUpdateCache(cacheKey, seriesInfo);
+                directoryService.AddOrUpdateCache(cacheKey, personInfo);
             }
 
-            return seriesInfo;
+            return personInfo;
         }
 
         internal async Task<PersonData> FetchMainResult(string id, CancellationToken cancellationToken)
@@ -223,11 +223,11 @@ namespace Tvdb
 
         private static string GetDataPath(IApplicationPaths appPaths, string tvdbId)
         {
-            var seriesDataPath = GetPersonsDataPath(appPaths);
+            var personsDataPath = GetPersonsDataPath(appPaths);
 
             var prefix = tvdbId.Substring(0, 1);
 
-            return Path.Combine(seriesDataPath, prefix, tvdbId);
+            return Path.Combine(personsDataPath, prefix, tvdbId);
         }
 
         internal static string GetDataFilePath(IApplicationPaths appPaths, string tvdbId)

@@ -71,11 +71,11 @@ namespace Tvdb
                         {
                             var data = await TvdbSeriesProvider.Current.EnsureSeriesInfo(series.GetProviderId(MetadataProviders.Tvdb), options.DirectoryService, cancellationToken).ConfigureAwait(false);
 
-                            var episodeProviderInfo = TvdbSeasonProvider.GetTvdbSeason(season.GetLookupInfo(options.LibraryOptions), series.DisplayOrder, data);
+                            var tvdbSeason = TvdbSeasonProvider.GetTvdbSeason(season.GetLookupInfo(options.LibraryOptions), series.DisplayOrder, data);
 
-                            if (episodeProviderInfo != null)
+                            if (tvdbSeason != null)
                             {
-                                return GetImages(data, episodeProviderInfo.id);
+                                return GetImages(data, tvdbSeason.id);
                             }
                         }
                         catch (FileNotFoundException)

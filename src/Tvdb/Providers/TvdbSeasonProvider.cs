@@ -65,34 +65,34 @@ namespace Tvdb
 
             var tvdbLanguages = EntryPoint.Instance.ConvertToTvdbLanguages(info);
 
-            var episodeProviderInfo = await GetTvdbSeason(info, options.DirectoryService, cancellationToken).ConfigureAwait(false);
+            var tvdbSeason = await GetTvdbSeason(info, options.DirectoryService, cancellationToken).ConfigureAwait(false);
 
             var result = new MetadataResult<Season>();
-            if (episodeProviderInfo != null)
+            if (tvdbSeason != null)
             {
                 var item = new Season();
 
                 result.HasMetadata = true;
 
-                var overviewTranslation = episodeProviderInfo.translations?.GetOverviewTranslation(tvdbLanguages, false);
+                var overviewTranslation = tvdbSeason.translations?.GetOverviewTranslation(tvdbLanguages, false);
                 if (!string.IsNullOrEmpty(overviewTranslation?.overview))
                 {
                     item.Overview = overviewTranslation.overview;
                 }
 
-                var nameTranslation = episodeProviderInfo.translations?.GetNameTranslation(tvdbLanguages, false);
+                var nameTranslation = tvdbSeason.translations?.GetNameTranslation(tvdbLanguages, false);
                 if (!string.IsNullOrEmpty(nameTranslation?.name))
                 {
                     item.Name = nameTranslation.name;
                 }
                 else
                 {
-                    item.Name = episodeProviderInfo.name;
+                    item.Name = tvdbSeason.name;
                 }
 
-                item.IndexNumber = episodeProviderInfo.number;
+                item.IndexNumber = tvdbSeason.number;
 
-                item.SetProviderId(MetadataProviders.Tvdb, episodeProviderInfo.id.ToString(CultureInfo.InvariantCulture));
+                item.SetProviderId(MetadataProviders.Tvdb, tvdbSeason.id.ToString(CultureInfo.InvariantCulture));
 
                 result.Item = item;
             }
@@ -200,15 +200,15 @@ namespace Tvdb
             }
         }
 
-        public async Task<TvdbSeason> GetTvdbSeason(SeasonInfo id, IDirectoryService directoryService, CancellationToken cancellationToken)
+        public async Task<TvdbSeason> GetTvdbSeason(SeasonInfo searchInfo, IDirectoryService directoryService, CancellationToken cancellationToken)
         {
-            if (id.IndexNumber.HasValue || id.HasProviderId(MetadataProviders.Tvdb))
+            if (searchInfo.IndexNumber.HasValue || searchInfo.HasProviderId(MetadataProviders.Tvdb))
             {
-                if (TvdbSeriesProvider.IsValidSeries(id.SeriesProviderIds))
+                if (TvdbSeriesProvider.IsValidSeries(searchInfo.SeriesProviderIds))
                 {
                     try
                     {
-                        var seriesProviderIds = id.SeriesProviderIds;
+                        var seriesProviderIds = searchInfo.SeriesProviderIds;
 
                         if (seriesProviderIds.TryGetValue(MetadataProviders.Tvdb.ToString(), out string seriesId))
                         {
@@ -216,9 +216,9 @@ namespace Tvdb
 
                             if (data != null)
                             {
-                                var displayOrder = id.SeriesDisplayOrder;
+                                var displayOrder = searchInfo.SeriesDisplayOrder;
 
-                                var seasonInfo = GetTvdbSeason(id, displayOrder, data);
+                                var seasonInfo = GetTvdbSeason(searchInfo, displayOrder, data);
                                 if (seasonInfo!=null)
                                 {
                                     return await EnsureSeasonInfo(seriesId, seasonInfo.id.ToString(CultureInfo.InvariantCulture), directoryService, cancellationToken).ConfigureAwait(false) ?? seasonInfo;
@@ -240,16 +240,16 @@ namespace Tvdb
             return null;
         }
 
-        public static TvdbSeason GetTvdbSeason(SeasonInfo id, SeriesDisplayOrder seriesDisplayOrder, SeriesData seriesData)
+        public static TvdbSeason GetTvdbSeason(SeasonInfo searchInfo, SeriesDisplayOrder seriesDisplayOrder, SeriesData seriesData)
         {
-            if (id.ProviderIds.TryGetValue(MetadataProviders.Tvdb.ToString(), out string seriesValue))
+            if (searchInfo.ProviderIds.TryGetValue(MetadataProviders.Tvdb.ToString(), out string seasonId))
             {
-                return GetSeason(seriesData, seriesValue);
+                return GetSeason(seriesData, seasonId);
             }
 
-            if (id.IndexNumber.HasValue)
+            if (searchInfo.IndexNumber.HasValue)
             {
-                var seasonNumber = id.IndexNumber.Value;
+                var seasonNumber = searchInfo.IndexNumber.Value;
                 var season = GetSeason(seriesData, TvdbEpisodeProvider.GetSeasonType(seriesDisplayOrder), seasonNumber) ??
                     GetSeason(seriesData, TvdbEpisodeProvider.GetSeasonType(SeriesDisplayOrder.Aired), seasonNumber);
 
