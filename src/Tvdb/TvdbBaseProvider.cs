@@ -267,9 +267,9 @@ namespace Tvdb
 
             List<TvdbTrailer> remoteTrailerUrls = new List<TvdbTrailer>();
 
-            foreach (var output in tvdbLanguages)
+            foreach (var language in tvdbLanguages)
             {
-                remoteTrailerUrls = trailers.Where(i => string.Equals(i.language, output, StringComparison.OrdinalIgnoreCase)).ToList();
+                remoteTrailerUrls = trailers.Where(i => string.Equals(i.language, language, StringComparison.OrdinalIgnoreCase)).ToList();
                 if (remoteTrailerUrls.Count > 0)
                 {
                     break;

@@ -469,7 +469,7 @@ namespace Tvdb
                 var episodeAirDate = searchInfo.PremiereDate.Value.Date;
                 foreach (var ep in data.episodes)
                 {
-                    if (TryParseAirDate(ep.aired, out DateTimeOffset tvdbsucks) && episodeAirDate == tvdbsucks.Date)
+                    if (TryParseAirDate(ep.aired, out DateTimeOffset airDate) && episodeAirDate == airDate.Date)
                     {
                         return ep;
                     }

@@ -225,7 +225,7 @@ namespace Tvdb
             }
         }
 
-        private async Task<MetadataResult<Series>> FetchSeriesData(string tvdbId, string[] tvdbLangages, string country, IDirectoryService directoryService, CancellationToken cancellationToken)
+        private async Task<MetadataResult<Series>> FetchSeriesData(string tvdbId, string[] tvdbLanguages, string country, IDirectoryService directoryService, CancellationToken cancellationToken)
         {
             var result = new MetadataResult<Series>();
 
@@ -236,12 +236,12 @@ namespace Tvdb
             }
 
             result.Item = new Series();
-            AddSeriesInfo(result, data, tvdbLangages, country);
+            AddSeriesInfo(result, data, tvdbLanguages, country);
 
             return result;
         }
 
-        private void AddSeriesInfo(MetadataResult<Series> metadataResult, SeriesData data, string[] tvdbLangages, string country)
+        private void AddSeriesInfo(MetadataResult<Series> metadataResult, SeriesData data, string[] tvdbLanguages, string country)
         {
             var series = metadataResult.Item;
 
@@ -281,13 +281,13 @@ namespace Tvdb
                 }
             }
 
-            var translation = data.translations?.GetOverviewTranslation(tvdbLangages, includeFallbackTranslations: true);
+            var translation = data.translations?.GetOverviewTranslation(tvdbLanguages, includeFallbackTranslations: true);
             if (translation != null)
             {
                 series.Overview = translation.overview;
             }
 
-            var nameTranslation = data.translations?.GetNameTranslation(tvdbLangages, includeFallbackTranslations: true);
+            var nameTranslation = data.translations?.GetNameTranslation(tvdbLanguages, includeFallbackTranslations: true);
             if (nameTranslation != null)
             {
                 series.Name = nameTranslation.name;
